@@ -1,0 +1,7 @@
+namespace Zalvario.Meep.Connector
+{
+    internal enum AcomPaymentMethod
+    {
+        Check, Eft, VCard
+    }
+}

@@ -1,0 +1,7 @@
+namespace Zalvario.Meep.Connector
+{
+    public enum VcardAccountType
+    {
+        None, PreFunded, Credit
+    }
+}

@@ -1,0 +1,7 @@
+namespace Zalvario.Meep.Connector
+{
+    internal enum VcardStatus
+    {
+        Pending, CommitSucceed, CommitPartiallySucceed
+    }
+}
