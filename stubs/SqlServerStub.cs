@@ -317,7 +317,7 @@ internal sealed class Batch(SqlServerStub server, string database, BinaryWriter 
                 Execute(Sql(statement), 0xC3);
                 break;
             case DeleteStatement:
-                Execute(Sql(statement), 0xC4);
+                Execute(Regex.Replace(Sql(statement), "^DELETE (?!FROM )", "DELETE FROM "), 0xC4);
                 break;
             case SelectStatement or CreateTableStatement:
                 Execute(Sql(statement), 0xC1);

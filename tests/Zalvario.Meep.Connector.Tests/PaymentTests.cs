@@ -13,7 +13,7 @@ namespace Zalvario.Meep.Connector.Tests
         [Fact]
         public void GetById_ReadsStoredPaymentAndThrowsOnMissingId()
         {
-            var connectionString = standIns.Company(StandIns.Payments);
+            var connectionString = standIns.NewCompany(StandIns.Payments).ConnectionString;
 
             var payment = Payment.GetById(connectionString, 1);
             Assert.Equal((1, 7, 6, "VCH001", PaymentMethod.VCard, "PMT001", 1001), (payment.PmtRcdId, payment.PmtFileRcdId, payment.PmDocType, payment.VoucherNumber, payment.PaymentMethod, payment.DocumentNumber, payment.TransactionId));
@@ -32,7 +32,7 @@ namespace Zalvario.Meep.Connector.Tests
         [Fact]
         public void HandleResponse_RecordsVcardResultByAccountTypeAndReportsUnmatchedPayment()
         {
-            var connectionString = standIns.Company(StandIns.Payments);
+            var connectionString = standIns.NewCompany(StandIns.Payments).ConnectionString;
             using (var conx = new SqlConnection(connectionString))
             {
                 conx.Open();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
@@ -7,8 +8,11 @@ using Stubs;
 
 namespace Zalvario.Meep.Connector.Tests
 {
+    public record Company(string Name, string ConnectionString, string Folder);
+
     /// <summary>
-    /// Starts the stand-ins once for a test class; each test makes its own company database.
+    /// Starts the stand-ins for a test class: the SQL Server stand-in, and a provider stand-in for
+    /// each company database, which serves the company's own folder.
     /// </summary>
     public sealed class StandIns : IDisposable
     {
@@ -23,15 +27,28 @@ namespace Zalvario.Meep.Connector.Tests
 ";
 
         public readonly SqlServerStub SqlServer = new SqlServerStub(0);
-        private int companies;
+        private readonly List<AcomStub> providers = new List<AcomStub>();
+        private readonly string root = Path.Combine(Path.GetTempPath(), "meep-tests-" + Guid.NewGuid());
+        private int databases;
 
-        /// <summary>A new company database from Schema.sql and the given rows; its connection string.</summary>
-        public string Company(string rows)
+        public string ConnectionString(string database) =>
+            $"Data Source=127.0.0.1,{SqlServer.Port};Initial Catalog={database};User ID=sa;Password=any";
+
+        /// <summary>
+        /// A new company database from Schema.sql and the given rows, with its settings row
+        /// pointing at a new provider stand-in over an empty folder.
+        /// </summary>
+        public Company NewCompany(string rows, bool withSettings = true)
         {
-            var name = "COMP" + Interlocked.Increment(ref companies);
-            var connectionString = $"Data Source=127.0.0.1,{SqlServer.Port};Initial Catalog={name};User ID=sa;Password=any";
-            Query(connectionString, File.ReadAllText("Schema.sql") + rows);
-            return connectionString;
+            var name = "COMP" + Interlocked.Increment(ref databases);
+            var folder = Path.Combine(root, name);
+            Directory.CreateDirectory(Path.Combine(folder, AcomConnector.CardTransactions));
+            var provider = new AcomStub(0, folder);
+            lock (providers)
+                providers.Add(provider);
+            var settings = $"insert into dbo.MEEP_Config_SETP values ('http://127.0.0.1:{provider.Port}/', '{folder}/in')" + Environment.NewLine;
+            Query(ConnectionString(name), File.ReadAllText("Schema.sql") + (withSettings ? settings : "") + rows);
+            return new Company(name, ConnectionString(name), folder);
         }
 
         /// <summary>Every row of every result, its values joined by '|', the rows by ';'.</summary>
@@ -43,7 +60,7 @@ namespace Zalvario.Meep.Connector.Tests
                 conx.Open();
                 using (var reader = command.ExecuteReader())
                 {
-                    var rows = new System.Collections.Generic.List<string>();
+                    var rows = new List<string>();
                     do
                         while (reader.Read())
                             rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
@@ -53,6 +70,12 @@ namespace Zalvario.Meep.Connector.Tests
             }
         }
 
-        public void Dispose() => SqlServer.Dispose();
+        public void Dispose()
+        {
+            SqlServer.Dispose();
+            providers.ForEach(provider => provider.Dispose());
+            if (Directory.Exists(root))
+                Directory.Delete(root, true);
+        }
     }
 }
