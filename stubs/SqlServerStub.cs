@@ -16,6 +16,7 @@ public sealed class SqlServerStub : IDisposable
 {
     private readonly TcpListener listener;
     private readonly Dictionary<string, SqliteConnection> databases = new(StringComparer.OrdinalIgnoreCase);
+    private string loading = "master";
 
     public int Port { get; }
 
@@ -36,11 +37,16 @@ public sealed class SqlServerStub : IDisposable
 
     public void Dispose() => listener.Stop();
 
-    /// <summary>Runs a .sql file as a client batch would run, starting in master.</summary>
+    /// <summary>
+    /// Runs a .sql file as a client batch would run, in the database that the file before it
+    /// ended in (master at first).
+    /// </summary>
     public void LoadFile(string path)
     {
+        var batch = new Batch(this, loading, new BinaryWriter(Stream.Null), 0xFD);
         lock (databases)
-            new Batch(this, "master", new BinaryWriter(Stream.Null), 0xFD).Run(File.ReadAllText(path));
+            batch.Run(File.ReadAllText(path));
+        loading = batch.DatabaseName;
     }
 
     internal SqliteConnection Database(string name)
