@@ -37,7 +37,7 @@ namespace Zalvario.Meep.Connector
             {
                 CardTransactionId = int.Parse(match.Groups["CardTransactionId"].Value),
                 TransactionId = int.Parse(match.Groups["TransactionId"].Value),
-                PostedDateTime = DateTime.ParseExact(match.Groups["PostedDateTime"].Value, "yyyy-MM-dd HH:mm:ss", null),
+                PostedDateTime = DateTime.ParseExact(match.Groups["PostedDateTime"].Value, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
                 CardTransactionAmount = decimal.Parse(match.Groups["Amount"].Value, CultureInfo.InvariantCulture)
             };
             return true;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace Zalvario.Meep.Connector
@@ -34,7 +35,7 @@ namespace Zalvario.Meep.Connector
                 if (match.Success)
                 {
                     var expDateString = match.Groups["ExpirationDate"].Value;
-                    var expDate = DateTime.ParseExact(expDateString, "yyyy-MM-dd", null);
+                    var expDate = DateTime.ParseExact(expDateString, "yyyy-MM-dd", CultureInfo.InvariantCulture);
                     // 0001-01-01 is stored as 1900-01-01, because SQL datetime cannot hold years
                     // before 1753.
                     if (expDate == new DateTime(1, 1, 1))
@@ -47,8 +48,8 @@ namespace Zalvario.Meep.Connector
                         TransactionId = int.Parse(match.Groups["TransactionId"].Value),
                         PaymentNumber = match.Groups["PaymentNumber"].Value,
                         Method = (AcomPaymentMethod) int.Parse(match.Groups["PaymentMethod"].Value),
-                        Amount = decimal.Parse(match.Groups["Amount"].Value),
-                        PaymentDate = DateTime.ParseExact(match.Groups["PaymentDate"].Value, "yyyy-MM-dd",null),
+                        Amount = decimal.Parse(match.Groups["Amount"].Value, CultureInfo.InvariantCulture),
+                        PaymentDate = DateTime.ParseExact(match.Groups["PaymentDate"].Value, "yyyy-MM-dd", CultureInfo.InvariantCulture),
                         VendorId = match.Groups["VendorId"].Value,
                         ExpirationDate = expDate
                     };

@@ -131,7 +131,7 @@ namespace Zalvario.Meep.Connector
         /// Takes the next number for key 'VCCOperation' from ME_RecordNumbering; the first time, it
         /// uses 1 and stores 2. It then inserts one operation row for each payment with a matching
         /// TransactionId, or none if no payment matches. On error the transaction is rolled back
-        /// and the message is returned as a result row instead of being raised.
+        /// and the message, returned as a result row, is thrown.
         /// </summary>
         private static void SaveOperation(SqlConnection conx, AcomCardTransactionData data, string fileName)
         {
@@ -175,7 +175,9 @@ END CATCH
                 command.Parameters.AddWithValue("@OperationAmount", data.CardTransactionAmount);
                 command.Parameters.AddWithValue("@VcardOpFileName", fileName);
 
-                command.ExecuteNonQuery();
+                var error = (string) command.ExecuteScalar();
+                if (!string.IsNullOrEmpty(error))
+                    throw new Exception(error);
             }
         }
 

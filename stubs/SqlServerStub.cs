@@ -325,7 +325,7 @@ internal sealed class Batch(SqlServerStub server, string database, BinaryWriter 
             case DeleteStatement:
                 Execute(Regex.Replace(Sql(statement), "^DELETE (?!FROM )", "DELETE FROM "), 0xC4);
                 break;
-            case SelectStatement or CreateTableStatement:
+            case SelectStatement or CreateTableStatement or CreateIndexStatement:
                 Execute(Sql(statement), 0xC1);
                 break;
             default:

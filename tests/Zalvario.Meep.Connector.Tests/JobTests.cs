@@ -72,6 +72,11 @@ insert into dbo.MEEP_ConfigCheckbook_SETP values ('FIRST', 1, 0, 0), ('SECOND', 
             Assert.Equal("1|100.00000|1;2|100.00000|1;3|40.00000|0", StandIns.Query(cs, AppliedSums));
             Assert.Equal("1|1|5001;2|2|5002;3|3|5003;4|2|5004;VCCOperation|5", StandIns.Query(cs,
                 "select MEEP_VcardOpRcdId, MEEP_PmtRcdId, MEEP_OperationTrxId from dbo.MEEP_VcardOperation order by 1 select * from dbo.ME_RecordNumbering"));
+
+            var keyed = standIns.NewCompany(StandIns.Payments + @"create unique index Op on dbo.MEEP_VcardOperation (MEEP_VcardOpRcdId)
+insert into dbo.MEEP_VcardOperation values (1, 3, 4999, '2026-11-30', '1900-01-01', 0, 'old.txt')");
+            Provide(keyed);
+            Assert.False(VcardOperation.ProcessPendingFiles(keyed.ConnectionString, keyed.Name, out message));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Xunit;
 
 namespace Zalvario.Meep.Connector.Tests
@@ -46,6 +47,26 @@ namespace Zalvario.Meep.Connector.Tests
             Assert.False(AcomCardTransactionData.TryParse("CardTransactionId|TransactionId|PostedDateTime|CardTransactionAmount", out data));
         }
 
+        [Theory]
+        [InlineData("de-DE")]
+        [InlineData("th-TH")]
+        public void Parsers_ReadFileAmountsAndDatesUnderAnyRegionalSettings(string culture)
+        {
+            var current = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(culture);
+            try
+            {
+                Assert.True(AcomProcessedPaymentData.TryParse("7|pay.csv|1001|PMT0001|2|125.50|2026-12-01|V100|0001-01-01", out var payment));
+                Assert.True(AcomCardTransactionData.TryParse("5001|1001|2026-12-01 14:30:00|60.25", out var operation));
+                Assert.Equal((125.50m, new DateTime(2026, 12, 1)), (payment.Amount, payment.PaymentDate));
+                Assert.Equal(new DateTime(2026, 12, 1, 14, 30, 0), operation.PostedDateTime);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = current;
+            }
+        }
+
         [Fact]
         public void Utils_SplitsPhoneNamesFilesAndRoundTripsXml()
         {
@@ -55,9 +76,9 @@ namespace Zalvario.Meep.Connector.Tests
             Assert.Equal("", Utils.ExtensionPart("00000000000000"));
             Assert.Equal("a_b", "a/b".ToFileName());
 
-            var account = new RemoteBankAccount { BankAccountId = 7, BankAccountName = "Main", BankName = "First Bank" };
+            var account = new RemoteBankAccount { BankAccountId = 7, BankAccountName = "Main", BankName = "Crédit Bank" };
             var copy = account.ToXElement<RemoteBankAccount>().FromXElement<RemoteBankAccount>();
-            Assert.Equal((7, "Main", "First Bank"), (copy.BankAccountId, copy.BankAccountName, copy.BankName));
+            Assert.Equal((7, "Main", "Crédit Bank"), (copy.BankAccountId, copy.BankAccountName, copy.BankName));
         }
     }
 }
