@@ -70,10 +70,7 @@ left join dbo.MEEP_RemoteBankAcc_MSTR rb on rb.MEEP_Bank_Account_Id = cb.MEEP_Ba
 
         private static void RebuildRemoteBankAccountsTable(CompanyConfiguration company, SqlCommand command)
         {
-            StringBuilder sqlQuery;
-            string sep;
-            int count;
-            sqlQuery = InitializeSqlQuery(true, out sep, out count);
+            var sqlQuery = InitializeSqlQuery(true, out var sep, out var count);
 
             foreach (var bankAccount in AcomConnector.AllBankAccounts(company))
             {
@@ -130,9 +127,7 @@ left join dbo.MEEP_RemoteBankAcc_MSTR rb on rb.MEEP_Bank_Account_Id = cb.MEEP_Ba
         /// </summary>
         public static VcardAccountType ConvertVcardTypeFromAcom(string accountType)
         {
-            var at = accountType ?? "Pre-Funded";
-
-            switch (at)
+            switch (accountType ?? "Pre-Funded")
             {
                 case "None":
                     return VcardAccountType.None;
