@@ -15,8 +15,7 @@ namespace Zalvario.Meep.Connector
         {
             foreach (var company in CompanyConfiguration.GetCompanies(connectionString).ToList())
             {
-                string message;
-                ProcessPendingFiles(connectionString, company, out message);
+                ProcessPendingFiles(connectionString, company, out var message);
                 if (!string.IsNullOrEmpty(message))
                     throw new Exception(message);
             }
